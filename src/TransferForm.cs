@@ -152,7 +152,7 @@ namespace Folder_eco
             int pct = (int)Math.Min(100, (copied * 100) / total);
 
             // BeginInvoke needs a window handle, so one is created before the form is shown.
-            if (!this.IsHandleCreated) this.CreateControl();
+            if (!this.IsHandleCreated) this.CreateHandle();
 
             this.BeginInvoke(new Action(() =>
             {
@@ -162,8 +162,8 @@ namespace Folder_eco
                 tip.SetToolTip(lblFile, currentFile ?? "");
 
                 lblSpeed.Text = "Скорость: " + SpeedText(speedBps);
-                // hh is the hours part only: days are dropped, so 25 hours shows as 01:00:00.
-                lblElapsed.Text = $"Время: {elapsed:hh\\:mm\\:ss}";
+                // Total hours, so 25 hours shows as 25:00:00.
+                lblElapsed.Text = $"Время: {(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
                 lblBytes.Text = FormatSize(copied) + " / " + FormatSize(total);
 
                 // авто-ширина по содержимому
