@@ -130,14 +130,15 @@ namespace Folder_eco
 
         public void SetCaption(string caption)
         {
-            // Once a handle exists, the update is posted to the UI thread; before that the label
-            // is set directly.
+            // Once a handle exists, the update and the resize are posted to the UI thread; before
+            // that both run directly.
             if (IsHandleCreated)
-                BeginInvoke(new Action(() => lblTitle.Text = caption));
+                BeginInvoke(new Action(() => { lblTitle.Text = caption; EnsureAutoWidth(caption, null); }));
             else
+            {
                 lblTitle.Text = caption;
-
-            EnsureAutoWidth(caption, null);
+                EnsureAutoWidth(caption, null);
+            }
         }
 
         /// <summary>Обновить прогресс.</summary>
@@ -146,10 +147,9 @@ namespace Folder_eco
             string currentFile, long fileBytes, long fileTotal,
             double speedBps, TimeSpan elapsed)
         {
-            // A total of 1 avoids dividing by zero: copied 0, total 0 gives 0%. Copied 512 of 2048
-            // gives 25.
-            if (total < 1) total = 1;
-            int pct = (int)Math.Min(100, (copied * 100) / total);
+            // A divisor of at least 1 avoids dividing by zero: copied 0, total 0 gives 0%, and the
+            // total shown stays 0 B. Copied 512 of 2048 gives 25.
+            int pct = (int)Math.Min(100, (copied * 100) / Math.Max(1, total));
 
             // BeginInvoke needs a window handle, so one is created before the form is shown.
             if (!this.IsHandleCreated) this.CreateHandle();

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Folder_eco;
 using Xunit;
@@ -23,6 +24,13 @@ namespace Folder_eco.Tests
                 Assert.Contains($"Скорость: {1.5:0.0} KB/s", texts);
                 Assert.Contains("Время: 25:00:00", texts);
                 Assert.Contains("512 B / 2.0 KB", texts);
+
+                // With a handle, a caption set from a worker thread touches the form on the UI thread only.
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try { Task.Run(() => form.SetCaption(new string('x', 200))).Wait(); }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
+                Application.DoEvents();
+                Assert.Contains(new string('x', 200), form.Controls.OfType<Label>().Select(l => l.Text));
             }
         }
 
