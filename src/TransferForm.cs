@@ -225,7 +225,7 @@ namespace Folder_eco
             if (_host.WindowState == FormWindowState.Minimized) return;
 
             var hr = _host.Bounds;
-            
+
             int x, y;
 
             // With the host's right edge at 1000, x is 1008. With its bottom at 700 and this form
@@ -243,7 +243,6 @@ namespace Folder_eco
         }
 
         private void LayoutControls()
-
         {
             int right = ClientSize.Width - PAD;
 
