@@ -132,13 +132,9 @@ namespace Folder_eco
         {
             // Once a handle exists, the update and the resize are posted to the UI thread; before
             // that both run directly.
-            if (IsHandleCreated)
-                BeginInvoke(new Action(() => { lblTitle.Text = caption; EnsureAutoWidth(caption, null); }));
-            else
-            {
-                lblTitle.Text = caption;
-                EnsureAutoWidth(caption, null);
-            }
+            var apply = new Action(() => { lblTitle.Text = caption; EnsureAutoWidth(caption, null); });
+            if (IsHandleCreated) BeginInvoke(apply);
+            else apply();
         }
 
         /// <summary>Обновить прогресс.</summary>
