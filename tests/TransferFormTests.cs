@@ -26,9 +26,10 @@ namespace Folder_eco.Tests
                 Assert.Contains("512 B / 2.0 KB", texts);
 
                 // With a handle, a caption set from a worker thread touches the form on the UI thread only.
+                bool checkCrossThread = Control.CheckForIllegalCrossThreadCalls;
                 Control.CheckForIllegalCrossThreadCalls = true;
                 try { Task.Run(() => form.SetCaption(new string('x', 200))).Wait(); }
-                finally { Control.CheckForIllegalCrossThreadCalls = false; }
+                finally { Control.CheckForIllegalCrossThreadCalls = checkCrossThread; }
                 Application.DoEvents();
                 Assert.Contains(new string('x', 200), form.Controls.OfType<Label>().Select(l => l.Text));
             }
